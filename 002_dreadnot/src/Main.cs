@@ -1,0 +1,98 @@
+using GTA;
+using GTA.Math;
+using GTA.Native;
+using System;
+using System.Windows.Forms;
+
+namespace dreadnot
+{
+    public class Main : GTA.Script
+    {
+        bool isPressed = false;
+        string iniLoc = "scripts\\dreadnot.ini";
+        int type1 = 1, type2 = 1;
+
+        public Main()
+        {
+            KeyDown += Main_KeyDown;
+            KeyUp += Main_KeyUp;
+            Tick += Main_Tick;
+        }
+
+        private void Main_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (iniLoc.Length > 1)
+            {
+                // Settings are reread on every key press; a missing or non-numeric value makes
+                // int.Parse throw.
+                Keys key1 = (Keys)int.Parse(findSuitField(iniLoc, "Key1"));
+                Keys key2 = (Keys)int.Parse(findSuitField(iniLoc, "Key2"));
+                int drawableId1 = int.Parse(findSuitField(iniLoc, "drawableId1"));
+                int drawableId2 = int.Parse(findSuitField(iniLoc, "drawableId2"));
+
+                if (e.KeyCode == key1)
+                {
+                    if (type1 == 1)
+                    {
+                        type1 = 0;
+                    }
+                    else if (type1 == 0)
+                    {
+                        type1 = 1;
+                    }
+                    // drawableId1 is passed as the component slot and type1 as its drawable, with
+                    // texture 0; the first press sets 0, the next 1.
+                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character, drawableId1, type1, 0, 0);
+                }
+
+                // Not an else: if both keys are the same, one press toggles both parts.
+                if (e.KeyCode == key2)
+                {
+                    if (type2 == 1)
+                    {
+                        type2 = 0;
+                    }
+                    else if (type2 == 0)
+                    {
+                        type2 = 1;
+                    }
+                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character, drawableId2, type2, 0, 0);
+                }
+            }
+        }
+
+        private void Main_KeyUp(object sender, KeyEventArgs e)
+        {
+            if (isPressed)
+            {
+                isPressed = false;
+            }
+        }
+        
+        /// <summary>
+        /// Returns the value from the first line starting with settingName that holds exactly one
+        /// '='; null when no line matches.
+        /// </summary>
+        public static string findSuitField(string iniFilePath, string settingName)
+        {
+            string[] lines = System.IO.File.ReadAllLines(iniFilePath);
+            foreach (var line in lines)
+            {
+                if (line.StartsWith(settingName))
+                {
+                    string[] parts = line.Split('=');
+                    if (parts.Length == 2)
+                    {
+                        return parts[1].Trim();
+                    }
+                }
+            }
+            return null;
+        }
+        private void Main_Tick(object sender, EventArgs e)
+        {
+            
+        }
+    }
+    
+}
