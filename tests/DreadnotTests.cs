@@ -27,11 +27,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AKeyPressWithoutTheIniFileFailsAndTheHostGoesOn()
-        {
-            var output = Host.Run("key F5\nprop prop_a 0 0 0\n", "dreadnot.ini");
-            Assert.StartsWith("error: ", output[1]);
-            Assert.Equal("prop 2", output.Last());
-        }
+        public void AKeyPressWithoutTheIniFileDoesNothing()
+            => Assert.Equal(new[] { "subtitle: Configs loaded." }, Host.Run("key F5\n", "dreadnot.ini"));
     }
 }

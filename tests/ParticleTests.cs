@@ -18,15 +18,18 @@ namespace Tests
             Assert.Equal(new[]
             {
                 "REQUEST_NAMED_PTFX_ASSET(core)", "HAS_NAMED_PTFX_ASSET_LOADED(core)", "HAS_NAMED_PTFX_ASSET_LOADED(core)",
-                "USE_PARTICLE_FX_ASSET(core)", Start + "ent_amb_beach_campfire, 2, 0, 0, 0, 0, 0, 0, 1, False, False, False)"
+                "USE_PARTICLE_FX_ASSET(core)", Start + "ent_amb_beach_campfire, 2, 0, 0, 0, 0, 0, 0, 1, False, False, False)",
+                "DOES_ENTITY_EXIST(2)"
             }, output.Skip(4));
         }
 
         [Fact]
-        public void AttachesTheNearestRulePropToAConfiguredPed()
+        public void AttachesTheNearestFreeRulePropToEachConfiguredPedOnce()
         {
-            var output = Host.Run("ped a_m_y_skater_01 50 0 0\nprop prop_cs_beer_bot_01 50 0 5\nprop prop_cs_beer_bot_01 50 0 2\nwait 500\n");
-            Assert.Equal("attach 4 to ped 2 bone 57005 at 0.1 0 0", output.Last());
+            var output = Host.Run("ped a_m_y_skater_01 50 0 0\nped a_m_y_skater_01 60 0 0\nprop prop_cs_beer_bot_01 50 0 5\n"
+                + "prop prop_cs_beer_bot_01 50 0 2\nwait 500\nwait 500\n");
+            Assert.Equal(new[] { "attach 5 to ped 2 bone 57005 at 0.1 0 0", "attach 4 to ped 3 bone 57005 at 0.1 0 0" },
+                output.Where(line => line.StartsWith("attach")));
         }
 
         [Theory]

@@ -150,6 +150,11 @@ namespace Particle_QUADEVEL
 
         private void AttachLoopedPtfxToNearbyProps(Ped me)
         {
+            // Props that no longer exist are dropped first, so the map stays small and a reused
+            // handle gets its effect.
+            foreach (int handle in _activeFx.Keys.ToList())
+                if (!Function.Call<bool>(Hash.DOES_ENTITY_EXIST, handle)) _activeFx.Remove(handle);
+
             var nearbyProps = World.GetNearbyProps(me.Position, ScanRadius);
 
             foreach (var prop in nearbyProps)
@@ -198,6 +203,11 @@ namespace Particle_QUADEVEL
 
                 foreach (var rule in rules)
                 {
+                    // The key combines ped, prop model and bone, so each rule attaches one prop to a
+                    // ped, however many scans see it.
+                    string key = ped.Handle + ":" + rule.PropHash + ":" + rule.BoneId;
+                    if (_pedAttachKeys.Contains(key)) continue; // already attached combo
+
                     // nearest prop with the right model
                     Prop nearecstProp = null;
                     float best = float.MaxValue;
@@ -209,11 +219,8 @@ namespace Particle_QUADEVEL
                         if (prop?.Exists() != true) continue;
                         if (prop.Model.Hash != rule.PropHash) continue;
 
-                        // The key combines ped, prop and bone. A prop already attached to this ped
-                        // at this bone is skipped, but it can still be picked for another ped or
-                        // bone.
-                        string key = ped.Handle + ":" + prop.Handle + ":" + rule.BoneId;
-                        if (_pedAttachKeys.Contains(key)) continue; // already attached combo
+                        // A prop already attached, to this ped or another, is not taken.
+                        if (prop.IsAttached()) continue;
 
                         // Squared distance orders props the same way as true distance, without a
                         // square root.
@@ -232,7 +239,7 @@ namespace Particle_QUADEVEL
                         nearecstProp.AttachTo(ped.Bones[(Bone)rule.BoneId], rule.Offset, Vector3.Zero);
                         // The key is recorded only after AttachTo returns, so a failed attach is
                         // retried on a later scan.
-                        _pedAttachKeys.Add(ped.Handle + ":" + nearecstProp.Handle + ":" + rule.BoneId);
+                        _pedAttachKeys.Add(key);
                     }
                     catch
                     {

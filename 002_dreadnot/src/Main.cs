@@ -23,12 +23,21 @@ namespace dreadnot
         {
             if (iniLoc.Length > 1)
             {
-                // Settings are reread on every key press; a missing or non-numeric value makes
-                // int.Parse throw.
-                Keys key1 = (Keys)int.Parse(findSuitField(iniLoc, "Key1"));
-                Keys key2 = (Keys)int.Parse(findSuitField(iniLoc, "Key2"));
-                int drawableId1 = int.Parse(findSuitField(iniLoc, "drawableId1"));
-                int drawableId2 = int.Parse(findSuitField(iniLoc, "drawableId2"));
+                // Settings are reread on every key press; a missing file, or a missing or
+                // non-numeric value, makes the press do nothing.
+                Keys key1, key2;
+                int drawableId1, drawableId2;
+                try
+                {
+                    key1 = (Keys)int.Parse(findSuitField(iniLoc, "Key1"));
+                    key2 = (Keys)int.Parse(findSuitField(iniLoc, "Key2"));
+                    drawableId1 = int.Parse(findSuitField(iniLoc, "drawableId1"));
+                    drawableId2 = int.Parse(findSuitField(iniLoc, "drawableId2"));
+                }
+                catch (Exception)
+                {
+                    return;
+                }
 
                 if (e.KeyCode == key1)
                 {

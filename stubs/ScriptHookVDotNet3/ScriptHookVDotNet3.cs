@@ -32,7 +32,7 @@ namespace GTA.Native
     public enum Hash
     {
         REQUEST_NAMED_PTFX_ASSET, HAS_NAMED_PTFX_ASSET_LOADED, USE_PARTICLE_FX_ASSET,
-        START_PARTICLE_FX_LOOPED_ON_ENTITY, SET_PED_COMPONENT_VARIATION
+        START_PARTICLE_FX_LOOPED_ON_ENTITY, SET_PED_COMPONENT_VARIATION, DOES_ENTITY_EXIST
     }
 
     public class InputArgument
@@ -64,6 +64,7 @@ namespace GTA.Native
             if (hash == Hash.REQUEST_NAMED_PTFX_ASSET) Requested.Add(arguments[0].ToString());
             if (hash == Hash.HAS_NAMED_PTFX_ASSET_LOADED) result = Loaded.Contains(arguments[0].ToString());
             if (hash == Hash.START_PARTICLE_FX_LOOPED_ON_ENTITY) result = ++_lastFx;
+            if (hash == Hash.DOES_ENTITY_EXIST) result = World.Entities.Any(e => e.Handle.ToString() == arguments[0].ToString());
             return (T)result;
         }
 
@@ -125,10 +126,17 @@ namespace GTA
         public Model Model { get; internal set; }
         public Vector3 Position { get; internal set; }
 
+        private Entity _attachedTo;
+
         public bool Exists() => World.Entities.Contains(this);
 
+        public bool IsAttached() => _attachedTo != null;
+
         public void AttachTo(PedBone bone, Vector3 position, Vector3 rotation)
-            => Console.WriteLine("attach " + Handle + " to ped " + bone.Owner.Handle + " bone " + (int)bone.Id + " at " + position);
+        {
+            _attachedTo = bone.Owner;
+            Console.WriteLine("attach " + Handle + " to ped " + bone.Owner.Handle + " bone " + (int)bone.Id + " at " + position);
+        }
     }
 
     public class Prop : Entity { }
