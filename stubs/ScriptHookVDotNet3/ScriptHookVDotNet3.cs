@@ -126,15 +126,15 @@ namespace GTA
         public Model Model { get; internal set; }
         public Vector3 Position { get; internal set; }
 
-        private Entity _attachedTo;
+        private bool _attached;
 
         public bool Exists() => World.Entities.Contains(this);
 
-        public bool IsAttached() => _attachedTo != null;
+        public bool IsAttached() => _attached;
 
         public void AttachTo(PedBone bone, Vector3 position, Vector3 rotation)
         {
-            _attachedTo = bone.Owner;
+            _attached = true;
             Console.WriteLine("attach " + Handle + " to ped " + bone.Owner.Handle + " bone " + (int)bone.Id + " at " + position);
         }
     }
