@@ -209,7 +209,7 @@ namespace Particle_QUADEVEL
                     if (_pedAttachKeys.Contains(key)) continue; // already attached combo
 
                     // nearest prop with the right model
-                    Prop nearecstProp = null;
+                    Prop nearestProp = null;
                     float best = float.MaxValue;
                     // Props are searched within 120 units of each ped, separately from the
                     // 500-unit ped scan.
@@ -228,15 +228,15 @@ namespace Particle_QUADEVEL
                         if (d < best)
                         {
                             best = d;
-                            nearecstProp = prop;
+                            nearestProp = prop;
                         }
                     }
-                    if (nearecstProp == null) continue;
+                    if (nearestProp == null) continue;
 
                     try
                     {
                         // --- AttachEntityToEntity under the hood ---
-                        nearecstProp.AttachTo(ped.Bones[(Bone)rule.BoneId], rule.Offset, Vector3.Zero);
+                        nearestProp.AttachTo(ped.Bones[(Bone)rule.BoneId], rule.Offset, Vector3.Zero);
                         // The key is recorded only after AttachTo returns, so a failed attach is
                         // retried on a later scan.
                         _pedAttachKeys.Add(key);
