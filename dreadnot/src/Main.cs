@@ -10,7 +10,7 @@ namespace dreadnot
     {
         bool isPressed = false;
         string iniLoc = "scripts\\dreadnot.ini";
-        int type1 = 1, type2 = 1;
+        int drawable1 = 1, drawable2 = 1;
 
         public Main()
         {
@@ -26,13 +26,13 @@ namespace dreadnot
                 // Settings are reread on every key press; a missing file, or a missing or
                 // non-numeric value, makes the press do nothing.
                 Keys key1, key2;
-                int drawableId1, drawableId2;
+                int componentId1, componentId2;
                 try
                 {
                     key1 = (Keys)int.Parse(findSuitField(iniLoc, "Key1"));
                     key2 = (Keys)int.Parse(findSuitField(iniLoc, "Key2"));
-                    drawableId1 = int.Parse(findSuitField(iniLoc, "drawableId1"));
-                    drawableId2 = int.Parse(findSuitField(iniLoc, "drawableId2"));
+                    componentId1 = int.Parse(findSuitField(iniLoc, "drawableId1"));
+                    componentId2 = int.Parse(findSuitField(iniLoc, "drawableId2"));
                 }
                 catch (Exception)
                 {
@@ -41,31 +41,31 @@ namespace dreadnot
 
                 if (e.KeyCode == key1)
                 {
-                    if (type1 == 1)
+                    if (drawable1 == 1)
                     {
-                        type1 = 0;
+                        drawable1 = 0;
                     }
-                    else if (type1 == 0)
+                    else if (drawable1 == 0)
                     {
-                        type1 = 1;
+                        drawable1 = 1;
                     }
-                    // drawableId1 is passed as the component slot and type1 as its drawable, with
+                    // The drawableId1 setting names the component slot. Its drawable is set with
                     // texture 0; the first press sets 0, the next 1.
-                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character, drawableId1, type1, 0, 0);
+                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character, componentId1, drawable1, 0, 0);
                 }
 
                 // Not an else: if both keys are the same, one press toggles both parts.
                 if (e.KeyCode == key2)
                 {
-                    if (type2 == 1)
+                    if (drawable2 == 1)
                     {
-                        type2 = 0;
+                        drawable2 = 0;
                     }
-                    else if (type2 == 0)
+                    else if (drawable2 == 0)
                     {
-                        type2 = 1;
+                        drawable2 = 1;
                     }
-                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character, drawableId2, type2, 0, 0);
+                    Function.Call(Hash.SET_PED_COMPONENT_VARIATION, Game.Player.Character, componentId2, drawable2, 0, 0);
                 }
             }
         }
